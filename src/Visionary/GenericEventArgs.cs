@@ -12,7 +12,7 @@ namespace Visionary
         {
         }
 
-        public GenericEventArgs(ushort msgType, ushort index, string sValue, ushort aValue, ushort dValue)
+        public GenericEventArgs(ushort msgType, ushort index, string sValue = "", ushort aValue = 0, ushort dValue = 0)
         {
             MsgType = msgType;
             Index = index;
