@@ -189,8 +189,8 @@ namespace LanviRio
 
         public void VideoWallConfigure(int maxRow, int maxColumn, int row, int column)
         {
-            // All zeros clears the wall, but VwActive is set to true again just below, so only
-            // VwConfigured stays false.
+            VwActive = true;
+            // All zeros clears the wall: it stays inactive and unconfigured.
             if (maxRow == 0 && maxColumn == 0 && row == 0 && column == 0)
             {
                 VwConfigured = false;
@@ -200,7 +200,6 @@ namespace LanviRio
             VwMaxRow = maxRow;
             VwRow = row;
             VwColumn = column;
-            VwActive = true;
         }
 
 

@@ -32,7 +32,7 @@ namespace LanviRio
         {
             // The reply is handled by ProcessQueryResponse, which fills the cached properties read
             // by StreamGetBitRate and StreamGetAudio.
-            SendData("CMD=START&UNIT.ID=ALL&QUERY.ALL=TRUE&CMD=END", x => ProcessQueryResponse(x));
+            SendData("QUERY.ALL=TRUE", x => ProcessQueryResponse(x));
         }
 
         public void StreamStart()

@@ -43,18 +43,9 @@ namespace Visionary
             // Rounded to the nearest integer, e.g. in 0..100 to out 0..65535: 50 gives 0.5 * 65535
             // = 32767.5, which becomes 32768 (banker's rounding to even).
             int outputScale = Convert.ToInt32(((double)pos / (double)inRange) * outRange);
-            if (OutMaxValue > OutMinValue)
-            {
-                outputScale = OutMinValue + outputScale;
-            }
-            else
-            {
-                // For an inverted output range outRange is negative, so the subtraction is taken
-                // against OutMinValue as written.
-                outputScale = OutMinValue - outputScale;
-            }
-
-            return outputScale;
+            // For an inverted output range outRange is negative, so the same sum counts down from
+            // OutMinValue.
+            return OutMinValue + outputScale;
         }
     }
 }
