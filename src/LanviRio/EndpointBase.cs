@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Visionary;
 using Timer = System.Timers.Timer;
 
@@ -20,38 +21,11 @@ namespace LanviRio
     /// </summary>
     public class EndpointBase : SerialClient
     {
-        public EndpointBase(string ipaddress, ILogger<EndpointBase> log) : base(ipaddress, log)
+        public EndpointBase(string ipaddress, ILogger<EndpointBase> log) : base(string.Empty, log)
         {
             SendCmdQueue = new Queue<ActionCmdData>();
-
-            // WebClient is static, so the first instance creates it and every later endpoint
-            // shares the same client, timeout and Accept header.
-            if (WebClient == null)
-            {
-                WebClient = new HttpClient();
-                WebClient.Timeout = TimeSpan.FromSeconds(10);
-                WebClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
-            }
-
-            SendToHost += OnSendToHost;
-
-            // The UDP controller on port 8000 is set up here, but commands below go through the
-            // HTTP queue; UDP errors fall back to SendData.
-            Client = new Visionary.UdpController(ipaddress, 8000);
-            Client.UdpError += ClientOnUdpError;
-            IpAddress = ipaddress;
-            // Always null for a new instance, so each endpoint gets its own 100 ms timer;
-            // AutoReset keeps it firing until disposed.
-            if (CommandQueueTimer == null)
-            {
-                CommandQueueTimer = new Timer(TimeSpan.FromMilliseconds(100).TotalMilliseconds) { AutoReset = true };
-                CommandQueueTimer.Elapsed += CheckCmdQueue;
-            }
-
-            CommandQueueTimer.Start();
-            // Log is set after the timer starts, so a tick that fails before this line would hit a
-            // null Log in the catch block.
             Log = log;
+            Configure(ipaddress);
         }
 
 
@@ -66,21 +40,19 @@ namespace LanviRio
         public event EventHandler<Visionary.GenericEventArgs> CommunicationError = delegate { };
 
         /// <summary>
-        /// Parameterless form leaves IpAddress empty, so Configure can set it later; no timer, HTTP
-        /// client or UDP client is created here.
+        /// Parameterless form leaves IpAddress empty, so Configure can set it later; the timer, HTTP
+        /// client and UDP client are created there.
         /// </summary>
         public EndpointBase() : base(string.Empty, null)
         {
             SendCmdQueue = new Queue<ActionCmdData>();
 
         }
-        protected ILogger<EndpointBase> Log { get; set; }
+        protected ILogger<EndpointBase> Log { get; set; } = NullLogger<EndpointBase>.Instance;
 
-        public string Username { get; set; }
+        public string Username { get; set; } = VisionCore.Username;
 
-        public string Password { get; set; }
-
-        protected string IpAddress { get; set; }
+        public string Password { get; set; } = VisionCore.Password;
 
         private Visionary.UdpController Client { get; set; }
 
@@ -107,14 +79,31 @@ namespace LanviRio
                 return;
             }
 
-            // The UDP client is replaced only if one already exists; a parameterless-built
-            // endpoint still has none afterwards.
-            if (Client != null)
+            // WebClient is static, so the first instance creates it and every later endpoint
+            // shares the same client, timeout and Accept header.
+            if (WebClient == null)
             {
-                Client = new Visionary.UdpController(ipaddress, 8000);
+                WebClient = new HttpClient();
+                WebClient.Timeout = TimeSpan.FromSeconds(10);
+                WebClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
             }
 
+            SendToHost += OnSendToHost;
+
+            // The UDP controller on port 8000 is set up here, but commands below go through the
+            // HTTP queue; UDP errors fall back to SendData.
+            Client = new Visionary.UdpController(ipaddress, 8000);
+            Client.UdpError += ClientOnUdpError;
             IpAddress = ipaddress;
+            // Always null for a new instance, so each endpoint gets its own 100 ms timer;
+            // AutoReset keeps it firing until disposed.
+            if (CommandQueueTimer == null)
+            {
+                CommandQueueTimer = new Timer(TimeSpan.FromMilliseconds(100).TotalMilliseconds) { AutoReset = true };
+                CommandQueueTimer.Elapsed += CheckCmdQueue;
+            }
+
+            CommandQueueTimer.Start();
         }
 
         /// <summary>

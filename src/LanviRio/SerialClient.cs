@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Timers;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using SimpleTcp;
 using Visionary;
 
@@ -26,7 +27,7 @@ namespace LanviRio
         public SerialClient(string ipaddress, ILogger<SerialClient> log)
         {
             IpAddress = ipaddress;
-            Log = log;
+            Log = log ?? NullLogger<SerialClient>.Instance;
         }
 
         public bool SerialConnected { get; set; }
@@ -45,7 +46,7 @@ namespace LanviRio
 
         private SimpleTcpClient SerialTcpClient { get; set; }
 
-        private string IpAddress { get; set; }
+        protected string IpAddress { get; set; }
 
         private bool Connecting { get; set; }
 
