@@ -30,6 +30,10 @@ namespace Tests
                 Assert.Throws<Exception>(() => encoder.BtSetVolumePercent(101));
                 Assert.Throws<Exception>(() => encoder.BtSetVolumeUshort(65536));
                 Assert.Throws<Exception>(() => encoder.BtSetVolumeDirect(16));
+                Assert.Throws<Exception>(() => encoder.SerialSetBaudRate(1000));
+                Assert.Throws<Exception>(() => encoder.SerialSetDataBits(9));
+                Assert.Throws<Exception>(() => encoder.SerialSetParity("N"));
+                Assert.Throws<Exception>(() => encoder.SerialSetStopBits(3));
             }
         }
 
