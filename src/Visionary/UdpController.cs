@@ -81,7 +81,7 @@ namespace Visionary
                         responseAction(response);
                     }
                 }
-                catch (TimeoutException)
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut)
                 {
                     // The event carries the original command and handler so a subscriber can
                     // resend it.
@@ -107,6 +107,7 @@ namespace Visionary
 
             using (UdpClient udpClient = udpServer)
             {
+                udpClient.Connect(RemoteEndPoint);
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
 
