@@ -1,24 +1,17 @@
 using System.Collections.Concurrent;
-using LanviRio;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Tests
 {
     public class DecoderTests
     {
-        private static VisionDecoder Decoder(string address)
-        {
-            return new VisionDecoder(address, NullLogger<VisionDecoder>.Instance) { Username = Units.Username, Password = Units.Password };
-        }
-
         [Fact]
         public void RouteToEncoderReachesUnitAndRaisesNewHost()
         {
             using (var encoderUnit = Units.Start("127.0.0.20", "STREAM.ADDRESS=239.1.1.20"))
             using (var decoderUnit = Units.Start("127.0.0.21"))
-            using (var encoder = new VisionEncoder("127.0.0.20", NullLogger<VisionEncoder>.Instance) { Username = Units.Username, Password = Units.Password })
-            using (var decoder = Decoder("127.0.0.21"))
+            using (var encoder = Units.Encoder("127.0.0.20"))
+            using (var decoder = Units.Decoder("127.0.0.21"))
             {
                 var hosts = new ConcurrentQueue<string>();
                 decoder.StreamHostChanged += (sender, e) =>
@@ -44,7 +37,7 @@ namespace Tests
         public void VideoWallSetupReachesUnitAndAllZerosClearsIt()
         {
             using (var unit = Units.Start("127.0.0.22"))
-            using (var decoder = Decoder("127.0.0.22"))
+            using (var decoder = Units.Decoder("127.0.0.22"))
             {
                 decoder.VideoWallConfigure(2, 3, 1, 2);
                 decoder.VideoWallSetup();
@@ -65,7 +58,7 @@ namespace Tests
         public void CecCommandReachesUnitInHex()
         {
             using (var unit = Units.Start("127.0.0.23"))
-            using (var decoder = Decoder("127.0.0.23"))
+            using (var decoder = Units.Decoder("127.0.0.23"))
             {
                 decoder.SendCecCommand("AB");
                 Assert.True(unit.Has("VIDEO.SEND_CEC_GENERIC", "41 :42 "));

@@ -1,5 +1,3 @@
-using LanviRio;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Tests
@@ -10,7 +8,7 @@ namespace Tests
         public void BitRateReachesUnitAndComesBackInStatus()
         {
             using (var unit = Units.Start("127.0.0.10"))
-            using (var encoder = new VisionEncoder("127.0.0.10", NullLogger<VisionEncoder>.Instance) { Username = Units.Username, Password = Units.Password })
+            using (var encoder = Units.Encoder("127.0.0.10"))
             {
                 encoder.StreamSetBitRate("150M");
                 Assert.True(unit.Has("STREAM.BITRATE", "150M"));

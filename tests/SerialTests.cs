@@ -1,8 +1,6 @@
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using LanviRio;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Tests
@@ -13,7 +11,7 @@ namespace Tests
         public async Task BridgeEchoesReconnectsAndDisables()
         {
             var unit = Units.Start("127.0.0.50");
-            using (var decoder = new VisionDecoder("127.0.0.50", NullLogger<VisionDecoder>.Instance) { Username = Units.Username, Password = Units.Password })
+            using (var decoder = Units.Decoder("127.0.0.50"))
             {
                 var connects = 0;
                 var received = new StringBuilder();
@@ -55,7 +53,7 @@ namespace Tests
         public void SettingsReachUnitAndStatusFillsGetters()
         {
             using (var unit = Units.Start("127.0.0.51", "SERIAL.ENABLED=TRUE", "SERIAL.BAUDRATE=115200", "SERIAL.DATABITS=7", "SERIAL.PARITY=e", "SERIAL.STOPBITS=2"))
-            using (var encoder = new VisionEncoder("127.0.0.51", NullLogger<VisionEncoder>.Instance) { Username = Units.Username, Password = Units.Password })
+            using (var encoder = Units.Encoder("127.0.0.51"))
             {
                 encoder.SerialSetBaudRate(9600);
                 encoder.SerialSetDataBits(8);

@@ -12,7 +12,7 @@ namespace Tests
         public void BluetoothVolumePercentReachesUnitScaled()
         {
             using (var unit = Units.Start("127.0.0.30"))
-            using (var decoder = new VisionDecoder("127.0.0.30", NullLogger<VisionDecoder>.Instance) { Username = Units.Username, Password = Units.Password })
+            using (var decoder = Units.Decoder("127.0.0.30"))
             {
                 decoder.BtSetVolumePercent(50);
                 Assert.True(unit.Has("BT.SET_LEVEL", "8"));

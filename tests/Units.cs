@@ -1,11 +1,13 @@
 using System;
 using System.Threading;
+using LanviRio;
+using Microsoft.Extensions.Logging.Abstractions;
 using Stubs;
 
 namespace Tests
 {
     /// <summary>
-    /// Starts stand-in units with the credentials the tests use, and waits for what they receive.
+    /// Starts stand-in units and endpoints with the credentials the tests use, and waits for what they receive.
     /// </summary>
     internal static class Units
     {
@@ -18,6 +20,16 @@ namespace Tests
             var unit = new WapiUnit(address, Username, Password, settings);
             unit.Start();
             return unit;
+        }
+
+        public static VisionEncoder Encoder(string address)
+        {
+            return new VisionEncoder(address, NullLogger<VisionEncoder>.Instance) { Username = Username, Password = Password };
+        }
+
+        public static VisionDecoder Decoder(string address)
+        {
+            return new VisionDecoder(address, NullLogger<VisionDecoder>.Instance) { Username = Username, Password = Password };
         }
 
         public static bool Eventually(Func<bool> condition)
