@@ -60,6 +60,8 @@ namespace LanviRio
 
         private Queue<ActionCmdData> SendCmdQueue { get; set; }
 
+        private object SendCmdQueueLock { get; } = new object();
+
         private Timer CommandQueueTimer { get; set; }
         private bool SendingCommand { get; set; }
 
@@ -114,28 +116,34 @@ namespace LanviRio
         {
             try
             {
-                if (SendingCommand)
+                ActionCmdData cmd;
+                // Enqueues from callers and dequeues on timer threads share one lock, and
+                // SendingCommand is set under it, so two ticks never send at once.
+                lock (SendCmdQueueLock)
                 {
-                    return;
-                }
+                    if (SendingCommand)
+                    {
+                        return;
+                    }
 
-                // Recreates the queue if it was nulled so a tick never throws on it.
-                if (SendCmdQueue == null)
-                {
-                    SendCmdQueue = new Queue<ActionCmdData>();
-                }
+                    // Recreates the queue if it was nulled so a tick never throws on it.
+                    if (SendCmdQueue == null)
+                    {
+                        SendCmdQueue = new Queue<ActionCmdData>();
+                    }
 
-                if (SendCmdQueue.Count <= 0)
-                {
-                    return;
-                }
+                    if (SendCmdQueue.Count <= 0)
+                    {
+                        return;
+                    }
 
-                // Queue<T> is not thread-safe; enqueues from callers and dequeues on timer threads
-                // are not locked against each other.
-                var cmd = SendCmdQueue.Dequeue();
-                while (SendingCommand)
-                {
-                    Thread.Sleep(TimeSpan.FromMilliseconds(300));
+                    cmd = SendCmdQueue.Dequeue();
+                    while (SendingCommand)
+                    {
+                        Thread.Sleep(TimeSpan.FromMilliseconds(300));
+                    }
+
+                    SendingCommand = true;
                 }
 
                 // async void handler: exceptions are caught here, because an unobserved one would
@@ -155,7 +163,10 @@ namespace LanviRio
 
                 // Only the URL and callback are stored; the request is built when the timer
                 // dequeues it, using the credentials current at that time.
-                SendCmdQueue.Enqueue(new ActionCmdData() { ResponseAction = responseAction, Cmd = cmd });
+                lock (SendCmdQueueLock)
+                {
+                    SendCmdQueue.Enqueue(new ActionCmdData() { ResponseAction = responseAction, Cmd = cmd });
+                }
             }
             catch (Exception e)
             {
@@ -304,10 +315,9 @@ namespace LanviRio
 
         public void BtLedMode(string state)
         {
-            // Case-insensitive substring checks, so a value such as "on" passes and is sent as
-            // given.
-            if (!state.ToUpper().Contains("AUTO") && !state.ToUpper().Contains("OFF") &&
-                !state.ToUpper().Contains("ON"))
+            // Case-insensitive checks, so a value such as "on" passes and is sent as given.
+            if (state.ToUpper() != "AUTO" && state.ToUpper() != "OFF" &&
+                state.ToUpper() != "ON")
             {
                 throw new Exception("Invalid Bluetooth LED State valid options AUTO, ON, OFF");
             }
@@ -318,7 +328,7 @@ namespace LanviRio
 
         public void BtName(string name)
         {
-           SendData("BT.NAME="+name);
+           SendData("BT.NAME="+Uri.EscapeDataString(name));
         }
 
         public void BtPairUshort(ushort state)
