@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -44,6 +45,19 @@ namespace Tests
                 Assert.True(Units.Eventually(() => !decoder.SerialConnected));
                 Thread.Sleep(1000);
                 Assert.Equal(2, connects);
+
+                await decoder.SerialEnable();
+                unit.Dispose();
+                unit = Units.Start("127.0.0.50");
+                Assert.True(Units.Eventually(() => connects == 4 && decoder.SerialConnected));
+
+                unit.Dispose();
+                Assert.True(Units.Eventually(() => !decoder.SerialConnected));
+                var sending = decoder.SerialSend("lost");
+                Assert.Same(sending, await Task.WhenAny(sending, Task.Delay(5000)));
+                await Assert.ThrowsAsync<Exception>(() => sending);
+                unit = Units.Start("127.0.0.50");
+                Assert.True(Units.Eventually(() => decoder.SerialConnected));
             }
 
             unit.Dispose();

@@ -54,8 +54,9 @@ namespace LanviRio
 
         public async Task SerialEnable()
         {
-            // Each call builds a new client and reattaches handlers; the previous client is not
-            // disposed here.
+            // Each call builds a new client and reattaches handlers; the previous client is
+            // disposed first, which ends any retry still under way.
+            SerialTcpClient?.Dispose();
             SerialTcpClient = new SimpleTcpClient($"{IpAddress}:6752");
             SerialTcpClient.Events.Connected += EventsOnConnected;
             SerialTcpClient.Events.Disconnected += EventsOnDisconnected;
@@ -78,7 +79,8 @@ namespace LanviRio
         public void SerialDisable()
         {
             SendToHost(this, "SERIAL.ENABLED=FALSE");
-            // Set before Disconnect so the disconnect handler does not reconnect automatically.
+            // Set before Disconnect so the disconnect handler does not reconnect automatically;
+            // the next connection clears it.
             Disconnecting = true;
             SerialTcpClient.Disconnect();
         }
@@ -137,8 +139,8 @@ namespace LanviRio
         }
 
         /// <summary>
-        /// When disconnected, the data is dropped: a reconnect starts, then the method throws, so
-        /// callers must resend.
+        /// When disconnected, the data is dropped: a reconnect starts and the method throws at once,
+        /// without waiting for it, so callers must resend.
         /// </summary>
         public async Task SerialSend(string data)
         {
@@ -147,7 +149,7 @@ namespace LanviRio
             {
                 Log.LogError("Attempting Send Data, Client Not Connected {Data}", data);
                 SerialConnected = false;
-                await SerialEnable();
+                _ = SerialEnable();
                 throw new Exception("Serial Not Connected, attempting reconnect.");
             }
 
@@ -223,6 +225,7 @@ namespace LanviRio
         private void EventsOnConnected(object sender, ClientConnectedEventArgs e)
         {
             Connecting = false;
+            Disconnecting = false;
             SerialConnected = true;
             SerialClientEvents?.Invoke(this, new GenericEventArgs( 1,0));
             Log.LogInformation("Serial Port Connected");
