@@ -41,6 +41,12 @@ namespace Tests
                 Assert.Equal("QUERY.ALL=TRUE", error?.Data);
                 Assert.Same(callback, error.ResponseAction);
             }
+
+            var refused = new UdpController("127.0.0.62", 8000);
+            var raised = false;
+            refused.UdpError += (sender, e) => raised = true;
+            refused.SendData("QUERY.ALL=TRUE", response => { });
+            Assert.True(raised);
         }
     }
 }

@@ -81,8 +81,9 @@ namespace Visionary
                         responseAction(response);
                     }
                 }
-                catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut)
+                catch (SocketException)
                 {
+                    // A send or receive failure, the receive timeout among them, raises the event.
                     // The event carries the original command and handler so a subscriber can
                     // resend it.
                     UdpError(this, new UdpErrorEventArgs(data, responseAction));
@@ -133,6 +134,10 @@ namespace Visionary
                         sw.Stop();
 
                         responseAction.Invoke(returnData);
+                    }
+                    catch (SocketException)
+                    {
+                        UdpError(this, new UdpErrorEventArgs(data, responseAction));
                     }
                     catch (Exception)
                     {
