@@ -112,7 +112,7 @@ namespace LanviRio
         /// Runs on each timer tick. SendingCommand gates the queue so at most one HTTP request is
         /// in flight; ticks during a request return at once.
         /// </summary>
-        public async void CheckCmdQueue(object serder, ElapsedEventArgs ea)
+        public async void CheckCmdQueue(object sender, ElapsedEventArgs ea)
         {
             try
             {

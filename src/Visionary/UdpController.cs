@@ -25,7 +25,7 @@ namespace Visionary
         /// <summary>
         /// Initialised with an empty handler so raising it never needs a null check.
         /// </summary>
-        public event EventHandler<UdpErrorEventArgs> UdpError = (Object e, UdpErrorEventArgs s) => { };
+        public event EventHandler<UdpErrorEventArgs> UdpError = (Object sender, UdpErrorEventArgs e) => { };
 
         private string IpAddress { get; set; }
 
