@@ -29,7 +29,7 @@ namespace LanviRio
         }
 
 
-        private void ClientOnUdpError(object sender, Visionary.UdpErrorEventArgs e)
+        private void ClientOnUdpError(object sender, UdpErrorEventArgs e)
         {
             Log.LogError("UDP Timed out, Switching to WebRequest");
             // Re-queues the failed payload through the HTTP path, wrapping it in CMD=START/CMD=END
@@ -37,7 +37,7 @@ namespace LanviRio
             SendData(e.Data, e.ResponseAction);
         }
 
-        public event EventHandler<Visionary.GenericEventArgs> CommunicationError = delegate { };
+        public event EventHandler<GenericEventArgs> CommunicationError = delegate { };
 
         /// <summary>
         /// Parameterless form leaves IpAddress empty, so Configure can set it later; the timer, HTTP
@@ -54,7 +54,7 @@ namespace LanviRio
 
         public string Password { get; set; } = VisionCore.Password;
 
-        private Visionary.UdpController Client { get; set; }
+        private UdpController Client { get; set; }
 
         private static HttpClient WebClient { get; set; }
 
@@ -94,7 +94,7 @@ namespace LanviRio
 
             // The UDP controller on port 8000 is set up here, but commands below go through the
             // HTTP queue; UDP errors fall back to SendData.
-            Client = new Visionary.UdpController(ipaddress, 8000);
+            Client = new UdpController(ipaddress, 8000);
             Client.UdpError += ClientOnUdpError;
             IpAddress = ipaddress;
             // Always null for a new instance, so each endpoint gets its own 100 ms timer;
@@ -209,7 +209,7 @@ namespace LanviRio
             }
             catch (Exception e)
             {
-                CommunicationError(this, new Visionary.GenericEventArgs(0, 0, string.Empty, 0, 0));
+                CommunicationError(this, new GenericEventArgs(0, 0, string.Empty, 0, 0));
                 Log.LogError(e, "Unable to send data for {IpAddress}, {Url}", IpAddress, RedactUrl(url));
             }
 
@@ -249,7 +249,7 @@ namespace LanviRio
             }
             catch (Exception e)
             {
-                CommunicationError(this, new Visionary.GenericEventArgs(0, 0, string.Empty, 0, 0));
+                CommunicationError(this, new GenericEventArgs(0, 0, string.Empty, 0, 0));
                 Log.LogError(e, "Unable to send data for {IpAddress}, {Url}", IpAddress, RedactUrl(url));
             }
             finally
@@ -352,7 +352,7 @@ namespace LanviRio
                 throw new Exception("Invalid level, valid range is 0-100");
             }
 
-            var scaler = new Visionary.AnalogScaler(0, 15, 0, 100);
+            var scaler = new AnalogScaler(0, 15, 0, 100);
             var levelScaled = scaler.GetScale((int)level);
             BtSetVolumeDirect((uint)levelScaled);
         }
@@ -367,7 +367,7 @@ namespace LanviRio
                 throw new Exception("Invalid level, valid range is 0-65535");
             }
 
-            var scaler = new Visionary.AnalogScaler(0, 15, 0, 65535);
+            var scaler = new AnalogScaler(0, 15, 0, 65535);
             var levelScaled = scaler.GetScale((int)level);
             BtSetVolumeDirect((uint)levelScaled);
         }
@@ -460,9 +460,7 @@ namespace LanviRio
                 var ascii = string.Empty;
                 for (var i = 0; i < hexString.Length; i += 2)
                 {
-                    var hs = string.Empty;
-
-                    hs = hexString.Substring(i, 2);
+                    var hs = hexString.Substring(i, 2);
                     var decval = Convert.ToUInt32(hs, 16);
                     var character = Convert.ToChar(decval);
                     ascii += character;

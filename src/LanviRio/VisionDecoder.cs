@@ -170,7 +170,7 @@ namespace LanviRio
                 data.Add(string.Format("{0:X2} ", (int)s));
             }
 
-            var cmd = "VIDEO.SEND_CEC_GENERIC=" + string.Format("{0}", string.Join(":", data.ToArray()));
+            var cmd = "VIDEO.SEND_CEC_GENERIC=" + string.Join(":", data.ToArray());
             SendData(cmd);
 
         }

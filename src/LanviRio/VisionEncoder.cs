@@ -32,7 +32,7 @@ namespace LanviRio
         {
             // The reply is handled by ProcessQueryResponse, which fills the cached properties read
             // by StreamGetBitRate and StreamGetAudio.
-            SendData("QUERY.ALL=TRUE", x => ProcessQueryResponse(x));
+            SendData("QUERY.ALL=TRUE", ProcessQueryResponse);
         }
 
         public void StreamStart()

@@ -42,7 +42,7 @@ namespace Visionary
             int outRange = OutMaxValue - OutMinValue;
             // Rounded to the nearest integer, e.g. in 0..100 to out 0..65535: 50 gives 0.5 * 65535
             // = 32767.5, which becomes 32768 (banker's rounding to even).
-            int outputScale = Convert.ToInt32(((double)pos / (double)inRange) * outRange);
+            int outputScale = Convert.ToInt32(((double)pos / inRange) * outRange);
             // For an inverted output range outRange is negative, so the same sum counts down from
             // OutMinValue.
             return OutMinValue + outputScale;
