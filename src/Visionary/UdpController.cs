@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -61,9 +60,6 @@ namespace Visionary
                     // endpoint.
                     udpClient.Connect(RemoteEndPoint);
 
-                    Stopwatch sw = new Stopwatch();
-                    sw.Start();
-
                     // Sends a message to the host to which you have connected.
                     udpClient.Send(Encoding.ASCII.GetBytes(data), Encoding.ASCII.GetBytes(data).Length);
 
@@ -76,7 +72,6 @@ namespace Visionary
                         // reply is passed on.
                         var receivedData = udpClient.Receive(ref endPoint);
                         var response = Encoding.ASCII.GetString(receivedData);
-                        sw.Stop();
 
                         responseAction(response);
                     }
@@ -102,16 +97,13 @@ namespace Visionary
         public void SendDataAsync(string data, Action<string> responseAction)
         {
             // UDP Response Handling
-            UdpClient udpServer = new UdpClient();
-            udpServer.Client.SendTimeout = 5000;
-            udpServer.Client.ReceiveTimeout = 5000;
+            UdpClient udpClient = new UdpClient();
+            udpClient.Client.SendTimeout = 5000;
+            udpClient.Client.ReceiveTimeout = 5000;
 
-            using (UdpClient udpClient = udpServer)
+            using (udpClient)
             {
                 udpClient.Connect(RemoteEndPoint);
-                Stopwatch sw = new Stopwatch();
-                sw.Start();
-
                 // Sends a message to the host to which you have connected.
                 udpClient.Send(Encoding.ASCII.GetBytes(data), Encoding.ASCII.GetBytes(data).Length);
                 // Waits at most 3 s for a reply, shorter than the 5 s socket timeouts.
@@ -131,7 +123,6 @@ namespace Visionary
                         IPEndPoint remoteIpEndPoint = null;
                         var receiveBytes = udpClient.EndReceive(ar, ref remoteIpEndPoint);
                         var returnData = Encoding.ASCII.GetString(receiveBytes);
-                        sw.Stop();
 
                         responseAction.Invoke(returnData);
                     }
